@@ -35,6 +35,7 @@ public class AccountTests
 	[Fact]
 	public void MissingServerAddressShowsSetupText()
 	{
+		var serverUrl = BaseUrl;
 		Environment.SetEnvironmentVariable("API_BASE_URL", null);
 		try
 		{
@@ -44,7 +45,7 @@ public class AccountTests
 		}
 		finally
 		{
-			Environment.SetEnvironmentVariable("API_BASE_URL", BaseUrl);
+			Environment.SetEnvironmentVariable("API_BASE_URL", serverUrl);
 		}
 	}
 }

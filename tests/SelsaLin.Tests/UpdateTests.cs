@@ -30,9 +30,10 @@ public class UpdateTests
 	[Fact]
 	public async Task FailedCheckGivesError()
 	{
+		var serverUrl = BaseUrl;
 		Environment.SetEnvironmentVariable("API_BASE_URL", "http://127.0.0.1:9");
 		var client = new ApiClient();
-		Environment.SetEnvironmentVariable("API_BASE_URL", BaseUrl);
+		Environment.SetEnvironmentVariable("API_BASE_URL", serverUrl);
 
 		var result = await new UpdateService(client).CheckAsync();
 
