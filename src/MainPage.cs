@@ -205,14 +205,13 @@ public sealed class MainPage : ContentPage
 
 	void ShowUpdate(UpdateCheckResult? result)
 	{
-		updateLine.Text = result switch
+		updateLine.Text = result is null ? "" : result.Status switch
 		{
-			null => "",
-			{ Status: "available" } => $"{T("updateAvailable")}: {result.Release!.Version} · {result.Release.Notes} · {T("installedVersion")}: {result.InstalledVersion}",
-			{ Status: "current" } => $"{T("upToDate")} · {T("installedVersion")}: {result.InstalledVersion}",
-			{ Status: "none" } => $"{T("noRelease")} · {T("installedVersion")}: {result.InstalledVersion}",
-			_ => $"{T("updateError")} · {T("installedVersion")}: {result.InstalledVersion}"
-		};
+			"available" => $"{T("updateAvailable")}: {result.Release!.Version} · {result.Release.Notes}",
+			"current" => T("upToDate"),
+			"none" => T("noRelease"),
+			_ => T("updateError")
+		} + $" · {T("installedVersion")}: {result.InstalledVersion}";
 	}
 
 	JsonObject? SelectedProduct => productPicker.SelectedIndex < 0 ? null : (JsonObject)products[productPicker.SelectedIndex]!;
@@ -249,12 +248,14 @@ public sealed class MainPage : ContentPage
 
 	static string Format(JsonNode? value) => value is null ? "" : value.GetValue<double>().ToString(CultureInfo.InvariantCulture);
 
+	static JsonObject PerPlatform(Dictionary<string, Entry> entries) => new(entries.Select(e => KeyValuePair.Create(e.Key, (JsonNode?)Number(e.Value))));
+
 	JsonObject ReadForm()
 	{
 		var product = new JsonObject
 		{
 			["name"] = productName.Text?.Trim() ?? "",
-			["prices"] = new JsonObject(Platforms.Select(p => KeyValuePair.Create(p, (JsonNode?)Number(prices[p]))))
+			["prices"] = PerPlatform(prices)
 		};
 		foreach (var (key, entry) in costs) product[key] = Number(entry);
 		return product;
@@ -285,14 +286,14 @@ public sealed class MainPage : ContentPage
 	async Task CalculateAsync()
 	{
 		var product = ReadForm();
-		if (product["name"]!.ToString().Length == 0 || Platforms.All(p => Number(prices[p]) <= 0))
+		if (product["name"]!.ToString().Length == 0 || product["prices"]!.AsObject().All(p => p.Value!.GetValue<double>() <= 0))
 		{
 			Show(() => T("required"));
 			return;
 		}
 		var settings = new JsonObject
 		{
-			["commissionRate"] = new JsonObject(Platforms.Select(p => KeyValuePair.Create(p, (JsonNode?)Number(rates[p])))),
+			["commissionRate"] = PerPlatform(rates),
 			["minimumMargin"] = Number(minimumMargin),
 			["targetMargin"] = Number(targetMargin)
 		};
