@@ -12,7 +12,6 @@ namespace SelsaLin;
 public sealed class MainPage : ContentPage
 {
 	static readonly string[] Platforms = ["yemeksepeti", "trendyol"];
-	static readonly string[] CostFields = ["foodCost", "packagingCost", "giftCost", "laborCost", "otherCost", "wastePercent"];
 	static readonly string[] ResultFields = ["settlement", "directCost", "profitBeforeIncomeTax", "marginPercent", "breakEvenPrice", "minimumPrice", "targetPrice"];
 	static readonly string[] Languages = ["tr", "en"];
 	static readonly string[] Themes = ["system", "light", "dark"];
@@ -49,7 +48,7 @@ public sealed class MainPage : ContentPage
 		link = Field("links");
 		prices = Platforms.ToDictionary(p => p, p => Field("price", p));
 		rates = Platforms.ToDictionary(p => p, p => Field("commissionRate", p));
-		costs = CostFields.ToDictionary(c => c, c => Field(c));
+		costs = MenuCsvCodec.CostFields.ToDictionary(c => c, c => Field(c));
 		minimumMargin = Field("minimumMargin");
 		targetMargin = Field("targetMargin");
 

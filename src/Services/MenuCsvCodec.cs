@@ -10,7 +10,7 @@ namespace SelsaLin.Services;
 public static class MenuCsvCodec
 {
     public const string Template = "name;yemeksepeti;trendyol;foodCost;packagingCost;giftCost;laborCost;otherCost;wastePercent\n";
-    static readonly string[] CostFields = ["foodCost", "packagingCost", "giftCost", "laborCost", "otherCost", "wastePercent"];
+    internal static readonly string[] CostFields = ["foodCost", "packagingCost", "giftCost", "laborCost", "otherCost", "wastePercent"];
     public static JsonArray Parse(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) throw new FormatException("CSV is empty. Use the template with a name column.");
