@@ -108,7 +108,7 @@ public sealed class MainPage : ContentPage
 		{
 			ShowAccount();
 			ShowUpdate(UpdateService.Shared.LastResult);
-			productPicker.Title = T(products.Count == 0 ? "noProducts" : "product");
+			productPicker.Title = ProductsTitle;
 			ShowResults();
 			messageLine.Text = message?.Invoke() ?? "";
 		};
@@ -213,6 +213,8 @@ public sealed class MainPage : ContentPage
 		} + $" · {T("installedVersion")}: {result.InstalledVersion}";
 	}
 
+	string ProductsTitle => T(products.Count == 0 ? "noProducts" : "product");
+
 	JsonObject? SelectedProduct => productPicker.SelectedIndex < 0 ? null : (JsonObject)products[productPicker.SelectedIndex]!;
 
 	// Lists the products again and picks the one with this id, which fills the form with it.
@@ -221,7 +223,7 @@ public sealed class MainPage : ContentPage
 		listing = true;
 		productPicker.ItemsSource = products.Select(p => p!["name"]!.ToString()).ToList();
 		listing = false;
-		productPicker.Title = T(products.Count == 0 ? "noProducts" : "product");
+		productPicker.Title = ProductsTitle;
 		productPicker.SelectedIndex = selectId is null ? -1 : products.Select(p => p!["id"]?.ToString()).ToList().IndexOf(selectId);
 	}
 
