@@ -9,7 +9,7 @@ public sealed class UpdateService(ApiClient api)
     public static UpdateService Shared { get; } = new(new ApiClient());
     public UpdateCheckResult? LastResult { get; private set; }
     public event EventHandler<UpdateCheckResult>? Checked;
-    private static string InstalledVersion => typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+    private static readonly string InstalledVersion = typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     // MacCatalyst also reports IsIOS, so it is asked first.
     private static string Platform =>
         OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacCatalyst() ? "maccatalyst" : OperatingSystem.IsMacOS() ? "macos"
