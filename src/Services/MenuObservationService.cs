@@ -23,10 +23,10 @@ public static class MenuObservationService
             // the first match is used.
             var old = existing
                 .OfType<JsonObject>()
-                .FirstOrDefault(old =>
-                    old["platform"]?.ToString() == platform &&
-                    ((!string.IsNullOrEmpty(product["id"]?.ToString()) && old["id"]?.ToString() == product["id"]?.ToString()) ||
-                     string.Equals(old["name"]?.ToString()?.Trim(), product["name"]?.ToString()?.Trim(),
+                .FirstOrDefault(candidate =>
+                    candidate["platform"]?.ToString() == platform &&
+                    ((!string.IsNullOrEmpty(product["id"]?.ToString()) && candidate["id"]?.ToString() == product["id"]?.ToString()) ||
+                     string.Equals(candidate["name"]?.ToString()?.Trim(), product["name"]?.ToString()?.Trim(),
                          StringComparison.OrdinalIgnoreCase)));
 
             if (old is not null)
