@@ -9,6 +9,7 @@ public sealed class UpdateService(ApiClient api)
     public static UpdateService Shared { get; } = new(new ApiClient());
     public UpdateCheckResult? LastResult { get; private set; }
     public event EventHandler<UpdateCheckResult>? Checked;
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     private static readonly string InstalledVersion = typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     // MacCatalyst also reports IsIOS, so it is asked first.
     private static string Platform =>
@@ -20,7 +21,7 @@ public sealed class UpdateService(ApiClient api)
         try
         {
             var answer = await api.CallAsync("update", new JsonObject { ["platform"] = Platform, ["version"] = InstalledVersion }, cancellationToken);
-            var release = answer["release"]?.Deserialize<UpdateRelease>(new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            var release = answer["release"]?.Deserialize<UpdateRelease>(Web);
             var newer = release is not null && Version.Parse(release.Version) > Version.Parse(InstalledVersion);
             if (newer) await NotificationPermissionService.RequestForUpdatesAsync();
             result = new(newer ? "available" : release is null ? "none" : "current", newer, release, "", DateTimeOffset.UtcNow, InstalledVersion);
